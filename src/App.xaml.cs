@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TallaNor
+{
+    public partial class App : Application
+    {
+    }
+}
