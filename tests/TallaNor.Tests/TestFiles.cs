@@ -10,6 +10,12 @@ namespace TallaNor.Tests
     /// </summary>
     internal static class TestFiles
     {
+        /// <summary>
+        /// Under Mono a running tool holds three pool threads (its two output pipes and its exit
+        /// wait), and the pool injects no more on two cores, so awaits never resume without this.
+        /// </summary>
+        static TestFiles() { System.Threading.ThreadPool.SetMinThreads(16, 16); }
+
         public static string NewFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "txtests-" + Guid.NewGuid().ToString("N"));
