@@ -12,6 +12,7 @@ namespace TallaNor
         {
             InitializeComponent();
             FactoryView.Initialize(_settings, _settings.FirmwareHistory);
+            InitializeTerminal();
         }
 
         private void FactoryView_SettingsChanged(object sender, EventArgs e) { SaveSettings(); }
@@ -35,6 +36,7 @@ namespace TallaNor
         {
             SaveSettings();
             FactoryView.Dispose();
+            _terminal.Dispose();
         }
     }
 }
