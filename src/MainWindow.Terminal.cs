@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using TallaNor.Models;
 using TallaNor.Services;
@@ -38,19 +39,22 @@ namespace TallaNor
             // Both events arrive on the serial port's thread.
             _terminal.DataReceived += Terminal_DataReceived;
             _terminal.Error += (sender, e) => Dispatcher.BeginInvoke(new Action(() => AppendTerminalLine(e.Message)));
-            await RefreshTerminalPortsAsync();
+            await RefreshPortsAsync(TerminalPortComboBox);
         }
 
-        private async void TerminalRefreshButton_Click(object sender, RoutedEventArgs e) { await RefreshTerminalPortsAsync(); }
+        private async void TerminalRefreshButton_Click(object sender, RoutedEventArgs e) { await RefreshPortsAsync(TerminalPortComboBox); }
 
-        private async Task RefreshTerminalPortsAsync()
+        /// <summary>
+        /// Fills a port list, keeping the selected port when it is still there.
+        /// </summary>
+        private async Task RefreshPortsAsync(ComboBox comboBox)
         {
-            var selected = TerminalPortComboBox.SelectedItem as SerialPortInfo;
+            var selected = comboBox.SelectedItem as SerialPortInfo;
             try
             {
                 SerialPortInfo[] ports = await Task.Run(() => SerialPortDiscovery.GetPorts());
-                TerminalPortComboBox.ItemsSource = ports;
-                TerminalPortComboBox.SelectedItem = ports.FirstOrDefault(p => selected != null && p.PortName == selected.PortName) ?? ports.FirstOrDefault();
+                comboBox.ItemsSource = ports;
+                comboBox.SelectedItem = ports.FirstOrDefault(p => selected != null && p.PortName == selected.PortName) ?? ports.FirstOrDefault();
             }
             catch (Exception ex) { AppendTerminalLine("搜索串口失败：" + ex.Message); }
         }

@@ -13,6 +13,7 @@ namespace TallaNor
             InitializeComponent();
             FactoryView.Initialize(_settings, _settings.FirmwareHistory);
             InitializeTerminal();
+            InitializeFirmware();
         }
 
         private void FactoryView_SettingsChanged(object sender, EventArgs e) { SaveSettings(); }
@@ -35,6 +36,7 @@ namespace TallaNor
         private void Window_Closing(object sender, CancelEventArgs e)
         {
             SaveSettings();
+            if (_firmwareCancellation != null) _firmwareCancellation.Cancel();
             FactoryView.Dispose();
             _terminal.Dispose();
         }
