@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace TallaNor.Tests
 {
@@ -27,12 +26,13 @@ namespace TallaNor.Tests
             _socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + Port + " pty,raw,echo=0,link=" + peer) { UseShellExecute = false });
             for (int i = 0; i < 100 && !(File.Exists(Port) && File.Exists(peer)); i++) Thread.Sleep(50);
             _peer = new FileStream(peer, FileMode.Open, FileAccess.ReadWrite);
-            Task.Run(() =>
+            // A thread of its own: a blocked read must not take one of the pool's threads.
+            new Thread(() =>
             {
                 var buffer = new byte[4096];
                 try { int read; while ((read = _peer.Read(buffer, 0, buffer.Length)) > 0) lock (_received) for (int i = 0; i < read; i++) _received.Add(buffer[i]); }
                 catch (Exception) { }
-            });
+            }) { IsBackground = true }.Start();
         }
 
         /// <summary>
