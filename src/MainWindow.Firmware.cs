@@ -68,6 +68,7 @@ namespace TallaNor
             bool running = _firmwareCancellation != null;
             string error = FirmwareOperation.GetError(FirmwarePathTextBox.Text.Trim(), UseKefCheckBox.IsChecked == true, _kefValid, SelectedAction, SelectedProgrammer);
             FirmwareErrorText.Text = error ?? string.Empty;
+            FirmwareInputsPanel.IsEnabled = !running;
             FirmwareStartButton.IsEnabled = !running && error == null;
             FirmwareStopButton.IsEnabled = running;
             ExportPrfButton.IsEnabled = !running;
@@ -157,7 +158,7 @@ namespace TallaNor
             var port = FirmwarePortComboBox.SelectedItem as SerialPortInfo;
             var client = new IapToolClient();
             client.MessageReceived += (s, args) => Dispatcher.BeginInvoke(new Action(() => ShowFirmwareMessage(args.Message)));
-            IdentifyButton.IsEnabled = FirmwareStartButton.IsEnabled = false;
+            FirmwareInputsPanel.IsEnabled = IdentifyButton.IsEnabled = FirmwareStartButton.IsEnabled = ExportPrfButton.IsEnabled = false;
             FirmwareStatusText.Text = "正在识别设备…";
             try
             {
