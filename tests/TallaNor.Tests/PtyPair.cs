@@ -51,6 +51,8 @@ namespace TallaNor.Tests
             try { _socat.Kill(); } catch (InvalidOperationException) { }
             _socat.WaitForExit();
             _peer.Dispose();
+            // A killed socat leaves its links behind.
+            File.Delete(Port);
         }
     }
 }
