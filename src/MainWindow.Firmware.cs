@@ -30,10 +30,10 @@ namespace TallaNor
             FirmwareBaudComboBox.Text = _settings.BaudRate.ToString(CultureInfo.InvariantCulture);
             _firmwareReady = true;
             UpdateFirmwareControls();
-            await RefreshPortsAsync(FirmwarePortComboBox);
+            await RefreshPortsAsync(FirmwarePortComboBox, AppendFirmwareLine);
         }
 
-        private async void FirmwareRefreshButton_Click(object sender, RoutedEventArgs e) { await RefreshPortsAsync(FirmwarePortComboBox); }
+        private async void FirmwareRefreshButton_Click(object sender, RoutedEventArgs e) { await RefreshPortsAsync(FirmwarePortComboBox, AppendFirmwareLine); }
 
         private void FirmwareBrowseButton_Click(object sender, RoutedEventArgs e)
         {

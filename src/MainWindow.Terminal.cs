@@ -39,15 +39,16 @@ namespace TallaNor
             // Both events arrive on the serial port's thread.
             _terminal.DataReceived += Terminal_DataReceived;
             _terminal.Error += (sender, e) => Dispatcher.BeginInvoke(new Action(() => AppendTerminalLine(e.Message)));
-            await RefreshPortsAsync(TerminalPortComboBox);
+            await RefreshPortsAsync(TerminalPortComboBox, AppendTerminalLine);
         }
 
-        private async void TerminalRefreshButton_Click(object sender, RoutedEventArgs e) { await RefreshPortsAsync(TerminalPortComboBox); }
+        private async void TerminalRefreshButton_Click(object sender, RoutedEventArgs e) { await RefreshPortsAsync(TerminalPortComboBox, AppendTerminalLine); }
 
         /// <summary>
-        /// Fills a port list, keeping the selected port when it is still there.
+        /// Fills a port list, keeping the selected port when it is still there. A failure goes to
+        /// the tab's own log.
         /// </summary>
-        private async Task RefreshPortsAsync(ComboBox comboBox)
+        private async Task RefreshPortsAsync(ComboBox comboBox, Action<string> log)
         {
             var selected = comboBox.SelectedItem as SerialPortInfo;
             try
@@ -56,7 +57,7 @@ namespace TallaNor
                 comboBox.ItemsSource = ports;
                 comboBox.SelectedItem = ports.FirstOrDefault(p => selected != null && p.PortName == selected.PortName) ?? ports.FirstOrDefault();
             }
-            catch (Exception ex) { AppendTerminalLine("搜索串口失败：" + ex.Message); }
+            catch (Exception ex) { log("搜索串口失败：" + ex.Message); }
         }
 
         private void TerminalOpenButton_Click(object sender, RoutedEventArgs e)
