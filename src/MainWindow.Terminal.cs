@@ -64,7 +64,12 @@ namespace TallaNor
         {
             try
             {
-                if (_terminal.IsOpen) _terminal.Close();
+                if (_terminal.IsOpen)
+                {
+                    _terminal.Close();
+                    // Queued after the text already received, so the last unterminated line comes last.
+                    Dispatcher.BeginInvoke(new Action(FlushReceived));
+                }
                 else
                 {
                     int baud;
@@ -89,9 +94,23 @@ namespace TallaNor
         private void ShowReceived(string text)
         {
             string[] terms = SerialLogSegmenter.ParseFilterTerms(TerminalFilterTextBox.Text);
-            foreach (string segment in _segmenter.Append(text, terms))
-                if (SerialLogSegmenter.MatchesFilter(segment, terms)) AppendTerminalLine(segment);
+            ShowSegments(_segmenter.Append(text, terms), terms);
             AddSamples(_signalParser.Append(text));
+        }
+
+        /// <summary>
+        /// Shows the tail that the segmenter and the signal parser still hold once the port is closed.
+        /// </summary>
+        private void FlushReceived()
+        {
+            ShowSegments(_segmenter.Flush(), SerialLogSegmenter.ParseFilterTerms(TerminalFilterTextBox.Text));
+            AddSamples(_signalParser.Flush());
+        }
+
+        private void ShowSegments(IEnumerable<string> segments, string[] terms)
+        {
+            foreach (string segment in segments)
+                if (SerialLogSegmenter.MatchesFilter(segment, terms)) AppendTerminalLine(segment);
         }
 
         private void AddSamples(SignalParseBatch batch)
