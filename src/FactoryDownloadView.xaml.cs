@@ -265,11 +265,12 @@ namespace TallaNor
                     return FirmwareChecksum.Read(snapshot);
                 });
                 // Stop may be pressed while the copy is being made. In that case no port runs, and
-                // the finally block still deletes the snapshot.
+                // the finally block still deletes the snapshot. The checksum is read again, since a
+                // read discarded at the start leaves it showing the placeholder.
                 if (_closed || _stopping)
                 {
                     foreach (var item in jobs) item.End("Stopped", "已停止");
-                    return;
+                    _observedLength = -1; return;
                 }
                 SetChecksum(checksum, "校验码 · 本批次 DLF 快照；非目标校验 · " + path, false);
                 StatusText.Text = "正在并行下载，进度条仅显示固件写入进度。";
@@ -279,7 +280,7 @@ namespace TallaNor
                 using (File.Open(snapshot, FileMode.Open, FileAccess.Read, FileShare.Read)) await Task.WhenAll(jobs.Select(item => RunPortAsync(item, baud, snapshot, _batchVersion, continuous, _batchCancellation.Token)));
                 if (!_closed) StatusText.Text = _stopping ? "任务已停止，可重新开始。" : "本批次已结束。";
             }
-            catch (Exception ex) { foreach (var item in jobs.Where(p => p.IsRunning)) item.End("Failed", "固件准备失败"); if (!_closed) StatusText.Text = "无法开始下载：" + ex.Message; }
+            catch (Exception ex) { foreach (var item in jobs.Where(p => p.IsRunning)) item.End("Failed", "固件准备失败"); _observedLength = -1; if (!_closed) StatusText.Text = "无法开始下载：" + ex.Message; }
             finally { DeleteSnapshot(); _batchCancellation.Dispose(); _batchCancellation = null; IsBusy = false; if (!_closed) { UpdateControls(); UpdateSummary(); } }
         }
         private async Task<string[]> ReadPortNamesAsync()

@@ -187,6 +187,14 @@ namespace TallaNor.Controls
             }
         }
 
+        protected override void OnLostMouseCapture(MouseEventArgs e)
+        {
+            base.OnLostMouseCapture(e);
+            // Capture can be lost mid-drag, e.g. when the window loses focus, with no button up.
+            _dragging = false;
+            Cursor = Cursors.Cross;
+        }
+
         protected override void OnMouseRightButtonDown(MouseButtonEventArgs e)
         {
             base.OnMouseRightButtonDown(e);

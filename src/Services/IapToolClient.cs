@@ -132,6 +132,12 @@ namespace TallaNor.Services
                     throw new NotSupportedException("PRF 后端待接入");
                 if (kef && !direct && !online) throw new NotSupportedException("在线后端待接入");
             }
+            else
+            {
+                // Identifying a device runs only on TX_Link_pro, through the online backend.
+                online = EmbeddedCliRuntime.HasHostOnlineBackend;
+                if (!online) throw new NotSupportedException("在线后端待接入");
+            }
             // A pre-check needs the direct or online backend and cannot run continuously.
             if (check && (!direct && !online || monitorMode))
                 throw new InvalidOperationException("不支持此预检操作");

@@ -46,9 +46,9 @@ namespace TallaNor.Services
 
         private static void EnsureLoaded()
         {
-            // _export is resolved second to last, so a load that failed partway is retried on the
-            // next call.
-            if (_export != null) return;
+            // _convert is resolved last, so a load that failed partway is retried on the next
+            // call.
+            if (_convert != null) return;
             // The native side expects an 8-byte record: a uint CRC followed by four ID bytes.
             if (Marshal.SizeOf(typeof(KefInfo)) != 8) throw new InvalidOperationException("KEF 接口结构布局错误。");
             // The 0x1100 flags restrict dependency lookup to the library's own folder and the

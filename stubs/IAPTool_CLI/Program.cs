@@ -46,6 +46,8 @@ namespace IapToolStub
             string action = Get(options, "--action"), kef = Get(options, "--kef");
             try
             {
+                // The link-pro backend drives the programmer through the IAP library.
+                if (Get(options, "--backend") == "link-pro" && !File.Exists(Get(options, "--iap-lib") ?? "")) return Result(false, "缺少烧录库", null);
                 if (action == "check") return Check(Get(options, "--firmware"), kef);
                 int baud;
                 int.TryParse(Get(options, "--baud"), out baud);
