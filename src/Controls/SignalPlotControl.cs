@@ -337,15 +337,14 @@ namespace TallaNor.Controls
             StreamGeometry geometry = new StreamGeometry();
             using (StreamGeometryContext context = geometry.Open())
             {
-                // first becomes true once the figure has been started.
-                bool first = false;
+                bool started = false;
                 for (int index = start; index < end; index += stride)
                 {
                     Point point = ToPoint(area, index, _values[index], start, end, minimum, maximum);
-                    if (!first)
+                    if (!started)
                     {
                         context.BeginFigure(point, false, false);
-                        first = true;
+                        started = true;
                     }
                     else context.LineTo(point, true, false);
                 }

@@ -206,11 +206,11 @@ namespace TallaNor.Services
                             if (image.Read(header, 0, header.Length) != header.Length) throw new InvalidDataException("PRF 文件头不完整。");
                             string signature = Encoding.ASCII.GetString(header, 0, 3);
                             if (signature != "dlf" && signature != "prf") throw new InvalidDataException("PRF 文件头无效。");
-                            int hash = 0xffff;
+                            int crc = 0xffff;
                             // The CRC-16 starts at 0xFFFF and covers bytes 0–253. The
                             // little-endian value at 254 must match it.
-                            for (int i = 0; i < 254; i += 1) hash = FirmwareChecksum.Crc16Byte(hash, header[i]);
-                            if (hash != BitConverter.ToUInt16(header, 254)) throw new InvalidDataException("PRF 文件头校验失败。");
+                            for (int i = 0; i < 254; i += 1) crc = FirmwareChecksum.Crc16Byte(crc, header[i]);
+                            if (crc != BitConverter.ToUInt16(header, 254)) throw new InvalidDataException("PRF 文件头校验失败。");
                             // The object tables start at byte 28, 16 bytes per entry. Entry 0 is
                             // at 28 and entry 6, the configuration object, is at 124.
                             ValidateObject(header, 0, image.Length, false); ValidateObject(header, 6, image.Length, true);
@@ -242,8 +242,8 @@ namespace TallaNor.Services
             // objects need a zero word at +8.
             int offset = 28 + index * 16;
             uint address = BitConverter.ToUInt32(header, offset), length = BitConverter.ToUInt32(header, offset + 4);
-            uint value = address & 0xffffff, size = length & 0xffffff;
-            if (address >> 28 != 5 || value < 0x100 || size == 0 || value + (ulong)size > (ulong)imageLength || (cfg ? size > 0x100 : BitConverter.ToUInt32(header, offset + 8) != 0))
+            uint objectOffset = address & 0xffffff, size = length & 0xffffff;
+            if (address >> 28 != 5 || objectOffset < 0x100 || size == 0 || objectOffset + (ulong)size > (ulong)imageLength || (cfg ? size > 0x100 : BitConverter.ToUInt32(header, offset + 8) != 0))
                 throw new InvalidDataException("PRF 对象信息无效。");
         }
     }
