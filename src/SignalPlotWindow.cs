@@ -44,13 +44,13 @@ namespace TallaNor
             toolbarBorder.SetResourceReference(Border.BackgroundProperty, "CardBrush");
             toolbarBorder.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
             var toolbar = new WrapPanel { Orientation = Orientation.Horizontal };
-            var channelLabel = CreateLabel("显示通道"); toolbar.Children.Add(channelLabel);
+            toolbar.Children.Add(CreateLabel("显示通道"));
             _channelComboBox = new ComboBox { Width = 128, Margin = new Thickness(8, 0, 18, 0), Style = TryFindResource("FieldComboBoxStyle") as Style };
             for (int i = 1; i <= 8; i++) _channelComboBox.Items.Add("通道 " + i.ToString());
             _channelComboBox.SelectionChanged += ChannelComboBox_SelectionChanged;
             toolbar.Children.Add(_channelComboBox);
 
-            var windowLabel = CreateLabel("显示范围"); toolbar.Children.Add(windowLabel);
+            toolbar.Children.Add(CreateLabel("显示范围"));
             _windowComboBox = new ComboBox { Width = 112, Margin = new Thickness(8, 0, 18, 0), Style = TryFindResource("FieldComboBoxStyle") as Style };
             AddWindowOption("500 点", 500);
             AddWindowOption("1000 点", 1000);

@@ -322,7 +322,7 @@ namespace TallaNor.Controls
             DrawText(drawingContext, FormatNumber(minimum), 9.5, brush, 4, area.Bottom - 7);
             DrawText(drawingContext, start.ToString(CultureInfo.InvariantCulture), 9.5, brush, area.Left, area.Bottom + 7);
             // end is exclusive, so the label shows the last drawn index.
-            FormattedText endText = CreateText((Math.Max(start, end - 1)).ToString(CultureInfo.InvariantCulture), 9.5, brush);
+            FormattedText endText = CreateText(Math.Max(start, end - 1).ToString(CultureInfo.InvariantCulture), 9.5, brush);
             DrawText(drawingContext, endText, area.Right - endText.Width, area.Bottom + 7);
         }
 

@@ -384,7 +384,7 @@ namespace TallaNor.Services
             // Strips any number of trailing stamps, "_" plus 8 digits or "-" plus 12 digits
             // followed by an 8-hex-digit checksum in brackets, so re-exports do not stack stamps.
             // For example, "fw" with checksum 0x1A2B3C4D becomes "fw_<yyyyMMdd>(0x1A2B3C4D).prf".
-            string stem = System.Text.RegularExpressions.Regex.Replace(Path.GetFileNameWithoutExtension(sourcePath), @"(?:(?:_\d{8}|-\d{12})\((?:0[xX])?[0-9A-Fa-f]{8}\))+$", "");
+            string stem = Regex.Replace(Path.GetFileNameWithoutExtension(sourcePath), @"(?:(?:_\d{8}|-\d{12})\((?:0[xX])?[0-9A-Fa-f]{8}\))+$", "");
             return stem + "_" + date.ToString("yyyyMMdd") + "(" + info.Checksum + ").prf";
         }
 
